@@ -92,10 +92,10 @@ internal static class Program
 
     static Assembly Resolve(object sender, ResolveEventArgs e)
     {
-        // After the first load, the cached assembly is returned for every later request.
-        if (_core != null) return _core;
         string name = new AssemblyName(e.Name).Name;
         if (name != "Microsoft.Web.WebView2.Core") return null;
+        // After the first load, the cached assembly is returned for every later request for it.
+        if (_core != null) return _core;
         string path = Path.Combine(Root, "bin", name + ".dll");
         if (!File.Exists(path)) return null;
         // Loading from bytes leaves the file on disk unlocked, so a later run can overwrite it.
