@@ -20,7 +20,7 @@ public class LaunchTests
     static Thread Start(string home)
     {
         Environment.SetEnvironmentVariable("TODO_HOME", home);
-        Program.Root = null;
+        Program.Root = null; // static: a start in this process must not see the last one's folder
         var main = new Thread(() => typeof(Program).GetMethod("Main", Hidden).Invoke(null, new object[] { new string[0] }));
         main.SetApartmentState(ApartmentState.STA);
         main.IsBackground = true;
