@@ -171,7 +171,7 @@ class MainForm : Form
             Native.DwmSetWindowAttribute(Handle, 20, ref dark, 4);
             Native.DwmSetWindowAttribute(Handle, 19, ref dark, 4);
             int mica = 2;
-            Native.DwmSetWindowAttribute(Handle, 33, ref mica, 4);
+            Native.DwmSetWindowAttribute(Handle, 38, ref mica, 4);
         }
         catch { }
     }
