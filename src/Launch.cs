@@ -151,7 +151,6 @@ class MainForm : Form
             dpi = graphics.DpiX / 96.0f;
         MinimumSize = new Size((int)(900 * dpi), (int)(580 * dpi));
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-        var area = Screen.PrimaryScreen.WorkingArea;
         // Set before LoadBounds so saved bounds override this default.
         ClientSize = new Size((int)(1180 * dpi), (int)(790 * dpi));
         _boundsFile = Path.Combine(Program.Root, "window.txt");
