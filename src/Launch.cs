@@ -83,7 +83,7 @@ internal static class Program
         Native.SetDllDirectory(bin);
         Native.LoadLibrary(Path.Combine(bin, "WebView2Loader.dll"));
         // MainForm uses WebView2 Core types, so the resolver is hooked before the form is created.
-        AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Resolve);
+        AppDomain.CurrentDomain.AssemblyResolve += Resolve;
         try { Native.SetCurrentProcessExplicitAppUserModelID("DranovexJi.Desktop"); } catch { }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
