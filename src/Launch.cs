@@ -208,7 +208,7 @@ class MainForm : Form
         if (_controller == null) return;
         Native.RECT rc;
         Native.GetClientRect(Handle, out rc);
-        _controller.Bounds = new Rectangle(0, 0, rc.R - rc.L, rc.B - rc.T);
+        _controller.Bounds = new Rectangle(0, 0, rc.Right - rc.Left, rc.Bottom - rc.Top);
     }
 
     async Task Init()
@@ -256,5 +256,5 @@ static class Native
     /// <summary>
     /// Field order must match the Win32 left, top, right, bottom layout.
     /// </summary>
-    public struct RECT { public int L, T, R, B; }
+    public struct RECT { public int Left, Top, Right, Bottom; }
 }

@@ -2,7 +2,7 @@
    loads here; GetClientRect answers the client size Mono's Windows Forms holds for the handle. */
 #include <stddef.h>
 
-typedef struct { int l, t, r, b; } RECT;
+typedef struct { int left, top, right, bottom; } RECT;
 void *mono_image_loaded(const char *name);
 void *mono_class_from_name(void *image, const char *space, const char *name);
 void *mono_class_get_method_from_name(void *klass, const char *name, int params);
@@ -19,8 +19,8 @@ int GetClientRect(void *hwnd, RECT *r)
     void *form = mono_runtime_invoke(mono_class_get_method_from_name(control, "FromHandle", 1), NULL, args, NULL);
     if (form == NULL) return 0;
     int *size = mono_object_unbox(mono_runtime_invoke(mono_class_get_method_from_name(control, "get_ClientSize", 0), form, NULL, NULL));
-    r->l = r->t = 0;
-    r->r = size[0];
-    r->b = size[1];
+    r->left = r->top = 0;
+    r->right = size[0];
+    r->bottom = size[1];
     return 1;
 }
